@@ -13,6 +13,7 @@ public sealed class ProgramTests
     private const string Stages = "update-helper-stages-current.json";
     private const string Outcome = "update-helper-outcome-current.json";
     private const string Progress = "progress.json";
+    private const string MatchingReceipt = "{\"expectedVersion\":\"2.1.0\",\"actualVersion\":\"2.1.0\",\"nonce\":\"n1\"}";
 
     [Fact]
     public void EndsAtOnceWithoutACompleteLaunch()
@@ -102,7 +103,7 @@ public sealed class ProgramTests
                 run.Write(Receipt, other);
                 Assert.False(run.WaitForExit(1200), "closed on " + other);
             }
-            run.Write(Receipt, "{\"expectedVersion\":\"2.1.0\",\"actualVersion\":\"2.1.0\",\"nonce\":\"n1\"}");
+            run.Write(Receipt, MatchingReceipt);
             Assert.True(run.WaitForExit(), "the window stayed open after the matching receipt");
         }
     }
@@ -126,7 +127,7 @@ public sealed class ProgramTests
                 Assert.Contains("Copy ID", names);
                 Assert.Equal(withLinks, names.Contains("Download installer"));
                 Assert.Equal(withLinks, names.Contains("Official site"));
-                run.Write(Receipt, "{\"expectedVersion\":\"2.1.0\",\"actualVersion\":\"2.1.0\",\"nonce\":\"n1\"}");
+                run.Write(Receipt, MatchingReceipt);
                 Assert.True(run.WaitForExit(), "a late matching receipt left the window open");
             }
         }
