@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 internal static class Program
@@ -56,7 +58,7 @@ internal sealed class UpdateProgressForm : Form
     private readonly ProgressBar progress = new ProgressBar();
     private readonly Timer timer = new Timer();
     private readonly DateTime startedAt = DateTime.UtcNow;
-    private readonly System.Collections.Generic.List<string> stageEntries = new System.Collections.Generic.List<string>();
+    private readonly List<string> stageEntries = new List<string>();
 
     internal UpdateProgressForm(string progressPath, string version, string nonce, string diagnosticId, int delayedAfterMs, int timeoutAfterMs, string manualInstallerUrl, string websiteUrl)
     {
@@ -113,7 +115,7 @@ internal sealed class UpdateProgressForm : Form
         // The progress file is scanned with a regex instead of a JSON parser, so only a quoted
         // "stage" string value with no embedded quotes is recognised. An unreadable file leaves
         // json empty and simply skips the stage update.
-        System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(json, "\\\"stage\\\"\\s*:\\s*\\\"([^\\\"]+)\\\"");
+        Match match = Regex.Match(json, "\\\"stage\\\"\\s*:\\s*\\\"([^\\\"]+)\\\"");
         if (match.Success)
         {
             string stage = match.Groups[1].Value;
@@ -193,9 +195,9 @@ internal sealed class UpdateProgressForm : Form
             // this run's nonce. A receipt left from an earlier run with another nonce therefore
             // never closes the window. The values are passed through Regex.Escape so dots in a
             // version such as 2.1.0 match only literal dots.
-            return System.Text.RegularExpressions.Regex.IsMatch(json, "\\\"expectedVersion\\\"\\s*:\\s*\\\"" + System.Text.RegularExpressions.Regex.Escape(expectedVersion) + "\\\"")
-                && System.Text.RegularExpressions.Regex.IsMatch(json, "\\\"actualVersion\\\"\\s*:\\s*\\\"" + System.Text.RegularExpressions.Regex.Escape(expectedVersion) + "\\\"")
-                && System.Text.RegularExpressions.Regex.IsMatch(json, "\\\"nonce\\\"\\s*:\\s*\\\"" + System.Text.RegularExpressions.Regex.Escape(nonce) + "\\\"");
+            return Regex.IsMatch(json, "\\\"expectedVersion\\\"\\s*:\\s*\\\"" + Regex.Escape(expectedVersion) + "\\\"")
+                && Regex.IsMatch(json, "\\\"actualVersion\\\"\\s*:\\s*\\\"" + Regex.Escape(expectedVersion) + "\\\"")
+                && Regex.IsMatch(json, "\\\"nonce\\\"\\s*:\\s*\\\"" + Regex.Escape(nonce) + "\\\"");
         }
         catch { return false; }
     }
