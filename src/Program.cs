@@ -98,7 +98,7 @@ internal sealed class UpdateProgressForm : Form
     {
         // The nonce is escaped for JSON by hand because the file is built by string concatenation.
         // Write failures are ignored so a locked folder cannot stop the window from running.
-        try { AtomicWrite(readyPath, "{\"nonce\":\"" + nonce.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}"); } catch {}
+        try { AtomicWrite(readyPath, "{\"nonce\":\"" + EscapeJson(nonce) + "\"}"); } catch {}
     }
 
     private void Tick(object sender, EventArgs args)
@@ -228,10 +228,10 @@ internal sealed class UpdateProgressForm : Form
     private void WriteTimeoutOutcome(int elapsedMinutes)
     {
         string outcomePath = Path.Combine(Path.GetDirectoryName(progressPath), "update-helper-outcome-current.json");
-        string version = expectedVersion.Replace("\\", "\\\\").Replace("\"", "\\\"");
-        string expectedNonce = nonce.Replace("\\", "\\\\").Replace("\"", "\\\"");
-        string reference = diagnosticId.Replace("\\", "\\\\").Replace("\"", "\\\"");
-        string lastStage = currentStage.Replace("\\", "\\\\").Replace("\"", "\\\"");
+        string version = EscapeJson(expectedVersion);
+        string expectedNonce = EscapeJson(nonce);
+        string reference = EscapeJson(diagnosticId);
+        string lastStage = EscapeJson(currentStage);
         // Doubled braces are literal braces in string.Format. waitedMinutes is written unquoted as
         // a JSON number.
         string json = string.Format("{{\"outcome\":\"launch-unconfirmed\",\"expectedVersion\":\"{0}\",\"stage\":\"{1}\",\"waitedMinutes\":{2},\"diagnosticId\":\"{3}\",\"nonce\":\"{4}\"}}", version, lastStage, elapsedMinutes, reference, expectedNonce);
